@@ -80,7 +80,7 @@ namespace AppServer
 
         /// <summary>
         /// Runs sql with valores bound in order to its placeholders and returns at most max rows
-        /// (all when max is -1), each an object[].
+        /// (all when max is -1, none when it is 0), each an object[].
         /// </summary>
         private object[] Consultar(string sql, object[] valores, int max)
         {
@@ -103,16 +103,6 @@ namespace AppServer
                     }
                     return filas.ToArray();
                 }
-            }
-        }
-
-        private void Ejecutar(string sql, object[] valores)
-        {
-            Servidor host = Sesion();
-            lock (host.Conexion)
-            {
-                using (SqliteCommand cmd = Comando(host, sql, valores))
-                    cmd.ExecuteNonQuery();
             }
         }
 
@@ -141,7 +131,7 @@ namespace AppServer
 
         private void Registrar(string operacion, string datos)
         {
-            Ejecutar("insert into llamadas(operacion, usuario, datos) values (?, ?, ?)", new object[] { operacion, usuario, datos });
+            Consultar("insert into llamadas(operacion, usuario, datos) values (?, ?, ?)", new object[] { operacion, usuario, datos }, 0);
         }
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
@@ -183,19 +173,12 @@ namespace AppServer
 
         public object AS_GetProviderNames()
         {
-            List<string> nombres = new List<string>();
-            foreach (object[] fila in Consultar("select name from sqlite_master where type = 'table' order by name", null, -1))
-                nombres.Add((string)fila[0]);
-            return string.Join(",", nombres);
+            return string.Join(",", Array.ConvertAll(Consultar("select name from sqlite_master where type = 'table' order by name", null, -1), fila => ((object[])fila)[0]));
         }
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
-            object[] filas = Consultar("select name from pragma_table_info(?)", new object[] { ProviderName }, -1);
-            object[] columnas = new object[filas.Length];
-            for (int i = 0; i < filas.Length; i++)
-                columnas[i] = ((object[])filas[i])[0];
-            return columnas;
+            return Array.ConvertAll(Consultar("select name from pragma_table_info(?)", new object[] { ProviderName }, -1), fila => ((object[])fila)[0]);
         }
 
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
@@ -222,7 +205,7 @@ namespace AppServer
                     break;
                 try
                 {
-                    Ejecutar("insert into " + Tabla(ProviderName) + " values (" + string.Join(", ", Array.ConvertAll(fila, v => "?")) + ")", fila);
+                    Consultar("insert into " + Tabla(ProviderName) + " values (" + string.Join(", ", Array.ConvertAll(fila, v => "?")) + ")", fila, 0);
                 }
                 catch (SqliteException ex)
                 {
@@ -235,7 +218,7 @@ namespace AppServer
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
         {
-            Ejecutar(CommandText, Params as object[] ?? new object[] { Params });
+            Consultar(CommandText, Params as object[] ?? new object[] { Params }, 0);
         }
 
         public object AS_DataRequest(string ProviderName, object[] Data)
