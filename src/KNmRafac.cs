@@ -319,7 +319,10 @@ namespace KNmRafacBD
             ///Guardo valores para re-conectar si se cayera......
             g_valueA = valueA;
             g_valueB = valueB;
-            // Any previous channel is replaced without being closed or aborted.
+            // Any previous channel is aborted, since it may already be broken, so its connection and
+            // session end before it is replaced.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<KNmRafacBD.ServiceReference.IKNmRafacWCF>(valueA, valueB).Channel;
          }
 
