@@ -33,8 +33,8 @@ namespace KNmRafacBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
         /// <summary>
         /// Shown to COM callers in place of the underlying text when a call fails with a timeout or
         /// communication error and is not retried.
@@ -45,7 +45,7 @@ namespace KNmRafacBD
         {
             // Rebuilds the channel from the endpoint values saved by Set_Appserver, then logs in
             // again with the last login payload, since a new channel starts a new session.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
 
             // A login result of 1 is treated as failure here and raised with the server's error
             // text; a communication or timeout failure inside ProgramLogin returns 0 and does not
@@ -317,8 +317,8 @@ namespace KNmRafacBD
         public void Set_Appserver(string valueA, string valueB)
         {
             ///Guardo valores para re-conectar si se cayera......
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = valueA;
+            g_puerto = valueB;
             // Any previous channel is aborted, since it may already be broken, so its connection and
             // session end before it is replaced.
             if (com != null)

@@ -7,19 +7,19 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds the sessionful net.tcp channel to the application server: valueA is its host and
-    /// valueB its port, and the contract's name ends the address.
+    /// Builds the sessionful net.tcp channel to the application server at servidor:puerto; the
+    /// contract's name ends the address.
     /// </summary>
     public class ServiceWrapper<T>
     {
         private T channel;
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             // Record sets can be large.
             binding.MaxReceivedMessageSize = int.MaxValue;
-            ChannelFactory<T> factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+            ChannelFactory<T> factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name));
             KnownTypesBehavior.Aplicar(factory.Endpoint.Contract);
             channel = factory.CreateChannel();
         }
