@@ -323,7 +323,7 @@ namespace KNmRafacBD
             // session end before it is replaced.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new KactusDiscovery.ServiceWrapper<KNmRafacBD.ServiceReference.IKNmRafacWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKNmRafacWCF>(valueA, valueB).Channel;
          }
 
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
