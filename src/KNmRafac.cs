@@ -495,8 +495,7 @@ namespace KNmRafacBD
             try
             {
                 object[] oArrParams = (object[])pDataIN;
-                int resultado = com.GenerarRMT(oArrParams);
-                return resultado;
+                return com.GenerarRMT(oArrParams);
             }
             catch (FaultException exs)
             {                
